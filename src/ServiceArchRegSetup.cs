@@ -619,6 +619,10 @@ namespace Intel.DAL.Services.ArchReg.Impl
           case ETargetDefNodeName.LogicalIndexArchRegDef:
             bard = new LogicalIndexArchRegDef();
             break;
+
+          case ETargetDefNodeName.SideEffects:
+            this._LoadArchRegSideEffects(ArchRegDefNav, pard);
+            break;
         }
       }
 
@@ -637,6 +641,7 @@ namespace Intel.DAL.Services.ArchReg.Impl
         // BaseArchReg completes itself from the _baseArch definition and from the Instructions Xml definition;
         // It then returns itself.
         bard.Init(ArchRegDefNav, currentArchRegInternalDefNav);
+        this._AttachBaseArchRegDefBitStreams(ArchRegInternalDefNavs, bard);
         this._AttachTags(ArchRegDefNav, bard.Tags);
         this._CompleteSetupOfBaseArchRegDef(ArchRegDefNav, pard, bard); // at this stage we should have all missing RI XML attributes Loaded.
 
