@@ -62,11 +62,16 @@ namespace Intel.DAL.Services.ArchReg.Tests
             return thread.GetService<IServiceTargetState>().ResolveStateNavigationLanguageIntoTargetStatePackageList(strSNL)[0].TargetStateNav;
         }
 
+        public static IStateContainer CacheContainer(LNodeThread thread)
+        {
+            string strCache = Settings.Default.ArchRegCacheNamePrefix + Settings.Default.DefaultCacheInvalidationTemporality;
+            return thread.GetService<IServiceTargetState>().GetContainer(strCache);
+        }
+
         /// <summary>The data store bound to that vertex in the ArchReg cache container.</summary>
         public static BindDescriptorDataStoreValid Cache(LNodeThread thread, string strSNL)
         {
-            string strCache = Settings.Default.ArchRegCacheNamePrefix + Settings.Default.DefaultCacheInvalidationTemporality;
-            return thread.GetService<IServiceTargetState>().GetContainer(strCache).GetDataStore(Nav(thread, strSNL).Vertex);
+            return CacheContainer(thread).GetDataStore(Nav(thread, strSNL).Vertex);
         }
     }
 }

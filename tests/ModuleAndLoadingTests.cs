@@ -86,7 +86,7 @@ namespace Intel.DAL.Services.ArchReg.Tests
             Assert.Equal(32, ecxStore.Offset);
 
             IStateNav ecx = Host.Nav(thread, "ArchReg.GPR.ECX");
-            ecx.Container = thread.GetService<IServiceTargetState>().GetContainer("ArchRegCache_eOnTargetRun");
+            ecx.Container = Host.CacheContainer(thread);
             ecx.Write(new BitData(32, 0xAB));
             Assert.Equal((long)0xAB << 32, (long)minStateStore.Data.Value);
         }
