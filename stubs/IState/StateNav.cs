@@ -117,7 +117,7 @@ namespace Intel.DAL.Common.IState
 
         public IStateNav Clone()
         {
-            return new StateNav(Vertex) { Container = Container };
+            return _NavAt(Vertex);
         }
 
         public bool MoveToParent()
@@ -143,7 +143,7 @@ namespace Intel.DAL.Common.IState
 
         public List<IStateNav> GetNextGenNodes()
         {
-            return Vertex.Children.Select(c => (IStateNav)new StateNav(c.Vertex) { Container = Container }).ToList();
+            return Vertex.Children.Select(c => _NavAt(c.Vertex)).ToList();
         }
 
         public bool TryGetTagValue(string strTagName, out string strValue)
@@ -161,12 +161,18 @@ namespace Intel.DAL.Common.IState
         public IStateNavIterator Select(string strSNL)
         {
             return new StateNavIterator(FindDescendants(new[] { Vertex }, strSNL.Split('.'))
-                .Select(v => (IStateNav)new StateNav(v) { Container = Container }));
+                .Select(_NavAt));
         }
 
         public IStateNav SelectSingleNode(string strName)
         {
             return Select(strName).FirstOrDefault();
+        }
+
+        /// <summary>A navigator on that vertex, pointed at this one's container.</summary>
+        private IStateNav _NavAt(IStateVertex vertex)
+        {
+            return new StateNav(vertex) { Container = Container };
         }
 
         public static List<IStateVertex> FindDescendants(IEnumerable<IStateVertex> starts, IEnumerable<string> names)
