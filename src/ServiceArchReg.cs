@@ -39,8 +39,8 @@ namespace Intel.DAL.Services.ArchReg.Impl
         private static readonly ILog s_logger = LogManager.GetLogger(typeof (ServiceArchReg));
 
         /// <summary>
-        /// Guards both subscription dictionaries on enable and disable; PublishRegisterChangedEvent
-        /// and the parameterless filter getter read them without taking this lock.
+        /// Guards both subscription dictionaries on enable and disable, and PublishRegisterChangedEvent's
+        /// copy of a register's keyed filters; the parameterless filter getter reads them without it.
         /// </summary>
         private readonly object _objSynchronization = new object();
 
@@ -267,9 +267,16 @@ namespace Intel.DAL.Services.ArchReg.Impl
 
             // additionally, see if we have any other Keyed Filters set for this Register
             Dictionary<string, HashSet<string>> dictPhysicalRegisterToClientRegisterMapping;
-            // Runs outside the lock, so a key enabled or disabled during a publish may or may not
-            // be seen by it.
-            if (_listRegisterChangedEventFilters.TryGetValue(strPhysicalRegisterName,out dictPhysicalRegisterToClientRegisterMapping))
+            // Copied under the lock and published outside it, so a key enabled or disabled during a
+            // publish may or may not be seen by it.
+            lock (_objSynchronization)
+            {
+                if (_listRegisterChangedEventFilters.TryGetValue(strPhysicalRegisterName, out dictPhysicalRegisterToClientRegisterMapping))
+                {
+                    dictPhysicalRegisterToClientRegisterMapping = new Dictionary<string, HashSet<string>>(dictPhysicalRegisterToClientRegisterMapping);
+                }
+            }
+            if (dictPhysicalRegisterToClientRegisterMapping != null)
             {
                 foreach (var key in dictPhysicalRegisterToClientRegisterMapping.Keys)
                 {

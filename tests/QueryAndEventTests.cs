@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Intel.DAL.Builders;
 using Intel.DAL.Services.ArchReg.Private;
 using Intel.DAL.Services.TargetTopology;
@@ -108,6 +109,27 @@ namespace Intel.DAL.Services.ArchReg.Tests
             Assert.Equal(new[] { "EAX", "ECX" }, general.Select(p => p.RegisterName));
             Assert.All(general, p => Assert.Same(_thread, p.DeviceNode));
             Assert.Equal(new[] { "EAX", "AX" }, keyed);
+        }
+
+        [Fact]
+        public async Task PublishWhileAnotherThreadEnablesAndDisablesKeys()
+        {
+            IServiceArchRegPrivate archRegPrivate = (IServiceArchRegPrivate)_archReg;
+            _archReg.EnableRegisterChangedEvents("key", new[] { "EAX" });
+            Task toggling = Task.Run(() =>
+            {
+                for (int i = 0; i < 2000; i++)
+                {
+                    _archReg.EnableRegisterChangedEvents("other", new[] { "AX" });
+                    _archReg.DisableRegisterChangedEvents("other");
+                }
+            });
+
+            while (!toggling.IsCompleted)
+            {
+                archRegPrivate.PublishRegisterChangedEvent("EAX");
+            }
+            await toggling;
         }
     }
 }
