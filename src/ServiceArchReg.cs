@@ -405,7 +405,7 @@ namespace Intel.DAL.Services.ArchReg.Impl
         /// <returns></returns>
         private string _GetPhysicalRegisterName(string strRegisterName, BaseArchRegDef bard)
         {
-            if ((bard != null) && (bard is LogicalArchRegDef))
+            if ((bard != null) && (bard is LogicalArchRegDef) && (((LogicalArchRegDef) bard).PhysicalParent != null))
             {
                 strRegisterName = ((LogicalArchRegDef) bard).PhysicalParent.Name;
             }

@@ -453,7 +453,7 @@ namespace Intel.DAL.Services.ArchReg.Impl
         foreach (BaseArchRegDef VSRGrandchildBard in VSRChildBard.ArchRegChildren.Values)
         {
           IStateNav VSRGrandchildNav = VSRChildNav.Clone();
-          VSRGrandchildNav.MoveToChild(VSRChildNav.Name);
+          VSRGrandchildNav.MoveToChild(VSRGrandchildBard.Name);
 
           this._CreateSubRegister(VSRChildVertex, child, VSRGrandchildNav, VSRGrandchildBard, bdVirtualStateData, -1);
         }
@@ -561,7 +561,7 @@ namespace Intel.DAL.Services.ArchReg.Impl
           {
             foreach (KeyValuePair<IStateNav, BaseArchRegDef> kvp in this._NavigatorIndex[RegisterNav.Name])
             {
-              if (kvp.Key == RegisterNav && kvp.Key.Vertex == RegisterNav.Vertex)
+              if (kvp.Key.Vertex == RegisterNav.Vertex)
               {
                 RegisterDef = kvp.Value;
                 break;
@@ -670,6 +670,11 @@ namespace Intel.DAL.Services.ArchReg.Impl
 
     private IStateNav GetInternalDefNav(string strRegisterName, IStateNavIterator InternalDefs)
     {
+      if (InternalDefs == null)
+      {
+        return null;
+      }
+
       InternalDefs.Reset();
       while (InternalDefs.MoveNext())
       {
@@ -781,7 +786,7 @@ namespace Intel.DAL.Services.ArchReg.Impl
         {
           BaseArchRegDef RegisterToTrack = null;
 
-          if (typeof(PhysicalArchRegDef) == bard.GetType() || (typeof(LogicalIndexArchRegDef) == bard.GetType() && typeof(PhysicalIndexArchRegDef) == ((LogicalIndexArchRegDef)bard).ArchRegParent.GetType()))
+          if (typeof(PhysicalArchRegDef) == bard.GetType() || (typeof(LogicalIndexArchRegDef) == bard.GetType() && ((LogicalIndexArchRegDef)bard).ArchRegParent != null && typeof(PhysicalIndexArchRegDef) == ((LogicalIndexArchRegDef)bard).ArchRegParent.GetType()))
           {
             RegisterToTrack = bard;
           }

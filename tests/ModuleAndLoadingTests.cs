@@ -4,6 +4,7 @@ using Intel.DAL.Builders;
 using Intel.DAL.Builders.ArchReg;
 using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Common.IState;
+using Intel.DAL.Services.ArchReg.Private;
 using Intel.DAL.Services.ArchReg.Impl;
 using Intel.DAL.Services.TargetDefinitions;
 using Intel.DAL.Services.TargetState;
@@ -70,6 +71,45 @@ namespace Intel.DAL.Services.ArchReg.Tests
             Assert.Equal(new[] { "ArchReg.TrackRegister.ewrite.GPRS_Track" }, thread.GetService<IServiceArchReg>().QueryRegisterSNLs("ArchReg.GPRS_Track"));
             Assert.Equal(2, Host.Nav(thread, "ArchReg.TrackRegister").Size);
             Assert.True(Host.Cache(thread, "ArchReg.TrackRegister").IsValid);
+        }
+
+        [Fact]
+        public void RootLogicalIndexRegisterIsTrackedAndFiledUnderItself()
+        {
+            IServiceArchReg archReg = new Host("<Category Name='C'><LogicalIndexArchRegDef Name='IDX' Length='8' TrackWhenWritten='true' /></Category>")
+                .Load().GetService<IServiceArchReg>();
+
+            Assert.Equal("ArchReg.TrackRegister.ewrite.IDX_Track", archReg.QueryRegisterDefs("ArchReg.IDX").Single().Tags["TrackWhenWrittenRegister"]);
+            archReg.EnableRegisterChangedEvents("key", new[] { "IDX" });
+            Assert.Equal(new[] { "IDX" }, ((IServiceArchRegPrivate)archReg).GetRegisterChangedEventsFilter().Keys);
+        }
+
+        [Fact]
+        public void LoadsWhereTheDefinitionsHaveNoInternalDefinitionsTable()
+        {
+            Host host = new Host();
+            host.Registry.RegisterInstance<IServiceTargetDefinitions>(new WithoutInternalDefinitions(host.Registry.GetService<IServiceTargetDefinitions>()));
+
+            PhysicalArchRegDef eax = (PhysicalArchRegDef)host.Load().GetService<IServiceArchReg>().QueryRegisterDefs("ArchReg.EAX").Single();
+
+            Assert.Equal(32, eax.Length);
+            Assert.Null(eax.ReadBitstream);
+        }
+
+        /// <summary>Target definitions that answer null for the ArchRegInternalDefs table, as a target without one may.</summary>
+        private sealed class WithoutInternalDefinitions : IServiceTargetDefinitions
+        {
+            private readonly IServiceTargetDefinitions _tdefs;
+
+            public WithoutInternalDefinitions(IServiceTargetDefinitions tdefs)
+            {
+                _tdefs = tdefs;
+            }
+
+            public IStateNavIterator GetTables(LNode node, string strTableName)
+            {
+                return strTableName == "ArchRegInternalDefs" ? null : _tdefs.GetTables(node, strTableName);
+            }
         }
 
         [Fact]
