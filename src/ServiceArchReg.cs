@@ -413,10 +413,10 @@ namespace Intel.DAL.Services.ArchReg.Impl
             // name wins.
             if ((bard != null) && (bard is LogicalIndexArchRegDef))
             {
-                LogicalIndexArchRegDef lregMod = (bard as LogicalIndexArchRegDef).LogicalIndexRoot;
-                if (lregMod != null)
+                LogicalIndexArchRegDef logicalIndexRoot = (bard as LogicalIndexArchRegDef).LogicalIndexRoot;
+                if (logicalIndexRoot != null)
                 {
-                    strRegisterName = lregMod.Name;
+                    strRegisterName = logicalIndexRoot.Name;
                 }
             }
             return strRegisterName;

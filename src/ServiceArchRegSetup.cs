@@ -376,10 +376,10 @@ namespace Intel.DAL.Services.ArchReg.Impl
     {
       int VirtualRegisterDefLength = 0;
 
-      foreach (KeyValuePair<IStateNav, BaseArchRegDef> VariableLength in VirtualStateSubRegisters)
+      foreach (KeyValuePair<IStateNav, BaseArchRegDef> SubRegister in VirtualStateSubRegisters)
       {
-        BaseArchRegDef LeafDef = VariableLength.Value;
-        IStateNav LeafNav = VariableLength.Key;
+        BaseArchRegDef LeafDef = SubRegister.Value;
+        IStateNav LeafNav = SubRegister.Key;
 
         this._TagNodes(LeafDef, LeafNav.Clone(), ArchReg.Properties.ArchReg.Default.VirtualStateRegisterStartLocationTag, VirtualRegisterDefLength.ToString(), false);
         VirtualRegisterDefLength += LeafDef.Length;
@@ -576,10 +576,10 @@ namespace Intel.DAL.Services.ArchReg.Impl
 
     private ITargetStateContainer _ObtainTargetStateContainerCacheTemplate()
     {
-      ECacheInvalidationTemporality strCacheTemporality = ArchReg.Properties.ArchReg.Default.DefaultCacheInvalidationTemporality;
-      string strContainerTemplateName = string.Format("{0}{1}", ArchReg.Properties.ArchReg.Default.ArchRegCacheNamePrefix, strCacheTemporality.ToString());
+      ECacheInvalidationTemporality eCacheTemporality = ArchReg.Properties.ArchReg.Default.DefaultCacheInvalidationTemporality;
+      string strContainerTemplateName = string.Format("{0}{1}", ArchReg.Properties.ArchReg.Default.ArchRegCacheNamePrefix, eCacheTemporality.ToString());
 
-      return this._ObtainTargetStateContainerTemplate(strContainerTemplateName, strCacheTemporality, ETargetStateContainerScope.ePerThread);
+      return this._ObtainTargetStateContainerTemplate(strContainerTemplateName, eCacheTemporality, ETargetStateContainerScope.ePerThread);
     }
 
     private BaseArchRegDef _GetArchRegStateRootHelper(IStateNav ArchRegDefNav, IStateNavIterator ArchRegInternalDefNavs, IStateVertex parentVertex, BaseArchRegDef pard)
@@ -678,10 +678,10 @@ namespace Intel.DAL.Services.ArchReg.Impl
       InternalDefs.Reset();
       while (InternalDefs.MoveNext())
       {
-        IStateNav currentImpactDefsNav = InternalDefs.Current.Clone();
-        if (currentImpactDefsNav.MoveToChild(strRegisterName))
+        IStateNav currentInternalDefNav = InternalDefs.Current.Clone();
+        if (currentInternalDefNav.MoveToChild(strRegisterName))
         {
-          return currentImpactDefsNav;
+          return currentInternalDefNav;
         }
       }
 
@@ -955,15 +955,15 @@ namespace Intel.DAL.Services.ArchReg.Impl
           {
             if (!ard.Tags.ContainsKey(strArchRegAttribute))
             {
-              List<string> tracksOfWriteAccessesList = new List<string>();
+              List<string> trackedRegisterNames = new List<string>();
               List<string> relatedRegisters = new List<string>();
-              tracksOfWriteAccessesList.Add(ard.Name);
+              trackedRegisterNames.Add(ard.Name);
               if (ard.Tags.ContainsKey(strArchRegGroupsAttribute))
               {
-                tracksOfWriteAccessesList.AddRange(ard.Tags[strArchRegGroupsAttribute].Split(new char[] { ',' }));
+                trackedRegisterNames.AddRange(ard.Tags[strArchRegGroupsAttribute].Split(new char[] { ',' }));
               }
 
-              foreach (string subName in tracksOfWriteAccessesList)
+              foreach (string subName in trackedRegisterNames)
               {
                 string strArchRegPath = string.Format("{0}.{1}{2}", strTrackGroupPath, subName, ArchReg.Properties.ArchReg.Default.TrackRegisterPostfix);
                 relatedRegisters.Add(strArchRegPath);
