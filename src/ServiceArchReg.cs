@@ -157,14 +157,11 @@ namespace Intel.DAL.Services.ArchReg.Impl
                 // Don't throw exception if query was empty, simply let caller decide how to handle this!
                 if (listTargetStatenav != null)
                 {
-                    string strSNLPerTargetStatePkg = null;
-
                     foreach (TargetStatePackage targetStatePkg in listTargetStatenav)
                     {
                         // Gives one path per resolved package, in resolve order, with no removal
                         // of duplicates.
-                        strSNLPerTargetStatePkg = targetStatePkg.TargetStateNav.Path;
-                        listSNL.Add(strSNLPerTargetStatePkg);
+                        listSNL.Add(targetStatePkg.TargetStateNav.Path);
                     }
                 }
             }

@@ -473,7 +473,6 @@ namespace Intel.DAL.Services.ArchReg.Impl
         throw new ArchRegSetupException(string.Format(ArchReg.Properties.ArchReg.Default.MissingRegisterListServiceAttributeException, VirtualRegisterDef.Name));
       }
 
-      List<BaseArchRegDef> RegisterList = new List<BaseArchRegDef>();
       List<KeyValuePair<IStateNav, BaseArchRegDef>> VirtualStateSubRegisters = new List<KeyValuePair<IStateNav, BaseArchRegDef>>();
 
       string strVirtualStateRegisterUsingServiceTag = VirtualRegisterDef.Tags[ArchReg.Properties.ArchReg.Default.RegisterListServiceTag];
@@ -729,8 +728,7 @@ namespace Intel.DAL.Services.ArchReg.Impl
         if (CurrentBard.Length > 0)
         {
           IndexListOffsetSize vertexStartKey = new IndexListOffsetSize(CurrentBard.StartLocation, CurrentBard.Length);
-          IStateEdge edge = null;
-          this._StateFactory.AddChild(ParentVertex, CurrentVertex, CurrentVertex.Name, indexKey, vertexStartKey, CurrentBard.Length, edge);
+          this._StateFactory.AddChild(ParentVertex, CurrentVertex, CurrentVertex.Name, indexKey, vertexStartKey, CurrentBard.Length, null);
         }
         else
         {
@@ -782,11 +780,11 @@ namespace Intel.DAL.Services.ArchReg.Impl
     {
       if (bard != null && bard.Tags.ContainsKey(strTrackRegisterTagName))
       {
-        if (string.Compare(true.ToString(), bard.Tags[strTrackRegisterTagName].ToString(), true) == 0)
+        if (string.Compare(true.ToString(), bard.Tags[strTrackRegisterTagName], true) == 0)
         {
           BaseArchRegDef RegisterToTrack = null;
 
-          if (typeof(PhysicalArchRegDef) == bard.GetType() || (typeof(LogicalIndexArchRegDef) == bard.GetType() && ((LogicalIndexArchRegDef)bard).ArchRegParent != null && typeof(PhysicalIndexArchRegDef) == ((LogicalIndexArchRegDef)bard).ArchRegParent.GetType()))
+          if (typeof(PhysicalArchRegDef) == bard.GetType() || (typeof(LogicalIndexArchRegDef) == bard.GetType() && bard.ArchRegParent != null && typeof(PhysicalIndexArchRegDef) == bard.ArchRegParent.GetType()))
           {
             RegisterToTrack = bard;
           }
@@ -879,9 +877,7 @@ namespace Intel.DAL.Services.ArchReg.Impl
 
     private IStateVertex _CreateTrackingRegisterVertex(out PhysicalArchRegDef TrackRegisterDef)
     {
-      uint bdRegisterLength = (uint)(this._RegisterTrackGroups[EArchRegOperation.eRead].Count + this._RegisterTrackGroups[EArchRegOperation.eWrite].Count);
-
-      TrackRegisterDef = new PhysicalArchRegDef() { CacheType = ECacheType.eCacheable, Name = ArchReg.Properties.ArchReg.Default.TrackRegisterName, Visible = false, Length = (int)bdRegisterLength };
+      TrackRegisterDef = new PhysicalArchRegDef() { CacheType = ECacheType.eCacheable, Name = ArchReg.Properties.ArchReg.Default.TrackRegisterName, Visible = false, Length = this._RegisterTrackGroups[EArchRegOperation.eRead].Count + this._RegisterTrackGroups[EArchRegOperation.eWrite].Count };
       if (TrackRegisterDef.Tags == null)
         TrackRegisterDef.Tags = new Dictionary<string, string>();
 
@@ -1080,21 +1076,21 @@ namespace Intel.DAL.Services.ArchReg.Impl
       // test for all possible mandatory fields
       if (string.IsNullOrEmpty(bard.Name))
       {
-        throw new ArchRegArgumentNullException(string.Format(ArchReg.Properties.ArchReg.Default.MissingRegisterNameException));
+        throw new ArchRegArgumentNullException(ArchReg.Properties.ArchReg.Default.MissingRegisterNameException);
       }
 
       if (bard.ArchRegParent != null)
       {
         if (bard.GetType() == typeof(LogicalArchRegDef) || bard.GetType() == typeof(LogicalIndexArchRegDef))
         {
-          if (bard.Length > ((LogicalArchRegDef)bard).ArchRegParent.Length)
+          if (bard.Length > bard.ArchRegParent.Length)
           {
-            throw new Intel.DAL.Services.TargetDefinitions.ParseTargetDefinitionException(string.Format(ArchReg.Properties.ArchReg.Default.LogicalArchRegLargerThanPhysicalArchRegException, bard.Name, bard.Length, ((LogicalArchRegDef)bard).ArchRegParent.Name, ((LogicalArchRegDef)bard).ArchRegParent.Length));
+            throw new Intel.DAL.Services.TargetDefinitions.ParseTargetDefinitionException(string.Format(ArchReg.Properties.ArchReg.Default.LogicalArchRegLargerThanPhysicalArchRegException, bard.Name, bard.Length, bard.ArchRegParent.Name, bard.ArchRegParent.Length));
           }
 
-          if (((LogicalArchRegDef)bard).StartLocation + bard.Length > ((LogicalArchRegDef)bard).ArchRegParent.Length)
+          if (bard.StartLocation + bard.Length > bard.ArchRegParent.Length)
           {
-            throw new Intel.DAL.Services.TargetDefinitions.ParseTargetDefinitionException(string.Format(ArchReg.Properties.ArchReg.Default.LogicalArchRegOutsidePhysicalArchRegRangeException, bard.Name, ((LogicalArchRegDef)bard).StartLocation, bard.Length, ((LogicalArchRegDef)bard).ArchRegParent.Name, ((LogicalArchRegDef)bard).ArchRegParent.Length));
+            throw new Intel.DAL.Services.TargetDefinitions.ParseTargetDefinitionException(string.Format(ArchReg.Properties.ArchReg.Default.LogicalArchRegOutsidePhysicalArchRegRangeException, bard.Name, bard.StartLocation, bard.Length, bard.ArchRegParent.Name, bard.ArchRegParent.Length));
           }
         }
 
